@@ -1,0 +1,1 @@
+<%@ Application Inherits="EldaFen.NET_Framework.MvcApplication" Language="C#" %>
