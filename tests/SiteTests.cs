@@ -32,7 +32,12 @@ namespace Tests
             DateTime giveUp = DateTime.Now.AddSeconds(90);
             while (!Answers())
             {
-                Assert.True(DateTime.Now < giveUp && !server.HasExited, "the site did not start");
+                if (DateTime.Now > giveUp || server.HasExited)
+                {
+                    // xunit does not dispose a fixture whose constructor throws: stop the servers here.
+                    Dispose();
+                    throw new InvalidOperationException("the site did not start");
+                }
                 Thread.Sleep(500);
             }
         }
