@@ -55,7 +55,7 @@ namespace PrineTro
 
                 var rsaParameters = DotNetUtilities.ToRSAParameters(keyparams);
 
-                var aa = new RSACryptoServiceProvider();
+                using var aa = new RSACryptoServiceProvider();
                 aa.ImportParameters(rsaParameters);
 
                 //Do not change this format

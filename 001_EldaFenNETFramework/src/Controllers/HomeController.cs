@@ -99,7 +99,7 @@ vCEBVlFRfecQuQ49uwIDAQAB
                 RsaKeyParameters rsaParam = new RsaKeyParameters(false, modulusa.PositiveValue, exponent.PositiveValue);
                 RSAParameters rsaParameters = DotNetUtilities.ToRSAParameters(rsaParam);
 
-                RSACryptoServiceProvider rsaServiceProvider = new RSACryptoServiceProvider();
+                using RSACryptoServiceProvider rsaServiceProvider = new RSACryptoServiceProvider();
                 rsaServiceProvider.ImportParameters(rsaParameters);
 
                 // The message is "orderId|amount", for example a 36-character GUID, "|" and "100",
