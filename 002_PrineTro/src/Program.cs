@@ -55,8 +55,8 @@ namespace PrineTro
 
                 var rsaParameters = DotNetUtilities.ToRSAParameters(keyparams);
 
-                using var aa = new RSACryptoServiceProvider();
-                aa.ImportParameters(rsaParameters);
+                using var rsaServiceProvider = new RSACryptoServiceProvider();
+                rsaServiceProvider.ImportParameters(rsaParameters);
 
                 //Do not change this format
                 string data = orderNumber + "|" + amount.ToString();
@@ -65,7 +65,7 @@ namespace PrineTro
                 // The second argument true selects OAEP padding (SHA-1). With a 1024-bit key that
                 // caps plaintext at 128 - 42 = 86 bytes; a GUID (36 chars) plus "|" plus the
                 // amount fits.
-                byte[] encryptedDataBytes = aa.Encrypt(dataBytes, true);
+                byte[] encryptedDataBytes = rsaServiceProvider.Encrypt(dataBytes, true);
                 var encryptedString = Convert.ToBase64String(encryptedDataBytes);
                 return encryptedString;
             }
@@ -86,11 +86,11 @@ namespace PrineTro
             //convert to bytes to work with key
             byte[] pResp = Convert.FromBase64String(payment);
             byte[] pRespSig = Convert.FromBase64String(signature);
-            byte[] publicKeyPEM = Convert.FromBase64String(publicKeyValue);
+            byte[] publicKeyBytes = Convert.FromBase64String(publicKeyValue);
 
             // PublicKeyFactory parses the full SubjectPublicKeyInfo, so no manual ASN.1 walk is
             // needed here.
-            AsymmetricKeyParameter asymmetricKeyParameter = PublicKeyFactory.CreateKey(publicKeyPEM);
+            AsymmetricKeyParameter asymmetricKeyParameter = PublicKeyFactory.CreateKey(publicKeyBytes);
             RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)asymmetricKeyParameter;
 
             // PSS with SHA-1 and a 20-byte salt, matching the SHA-1 digest length; these must

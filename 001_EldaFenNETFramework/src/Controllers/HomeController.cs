@@ -90,13 +90,13 @@ vCEBVlFRfecQuQ49uwIDAQAB
                 DerSequence mainSequence = (DerSequence)BaseObject;
 
                 DerBitString bitString = (DerBitString)mainSequence[1];
-                DerSequence innerSquence = (DerSequence)Asn1Object.FromByteArray(bitString.GetBytes());
+                DerSequence innerSequence = (DerSequence)Asn1Object.FromByteArray(bitString.GetBytes());
 
                 // Inside RSAPublicKey, element 0 is the modulus and element 1 the public exponent.
-                DerInteger modulusa = (DerInteger)innerSquence[0];
-                DerInteger exponent = (DerInteger)innerSquence[1];
+                DerInteger modulus = (DerInteger)innerSequence[0];
+                DerInteger exponent = (DerInteger)innerSequence[1];
 
-                RsaKeyParameters rsaParam = new RsaKeyParameters(false, modulusa.PositiveValue, exponent.PositiveValue);
+                RsaKeyParameters rsaParam = new RsaKeyParameters(false, modulus.PositiveValue, exponent.PositiveValue);
                 RSAParameters rsaParameters = DotNetUtilities.ToRSAParameters(rsaParam);
 
                 using RSACryptoServiceProvider rsaServiceProvider = new RSACryptoServiceProvider();
