@@ -72,7 +72,7 @@ vCEBVlFRfecQuQ49uwIDAQAB
             // RSA-PSS with SHA-1 and a 20-byte salt. These must match how the gateway signs, or
             // every signature fails to verify.
             PssSigner signer = new PssSigner(new RsaEngine(), new Sha1Digest(), 20);
-            signer.Init(false, (ICipherParameters)rsaKey);
+            signer.Init(false, rsaKey);
             // The signature covers the decoded payment bytes, not the Base64 text.
             signer.BlockUpdate(messageBytes, 0, messageBytes.Length);
 
@@ -114,7 +114,7 @@ vCEBVlFRfecQuQ49uwIDAQAB
 
                 return base64;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 // Any parse or encryption failure yields null, so the view receives no payment
                 // info.
