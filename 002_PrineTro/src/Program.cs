@@ -34,18 +34,15 @@ namespace PrineTro
             try
             {
                 //Retrieve the public key from PEM format string              
-                var publicKeyBitString = Asn1Object.FromByteArray(Convert.FromBase64String(merchantPublicKey.Replace(@"-----BEGIN PUBLIC KEY-----", "").Replace(@"-----END PUBLIC KEY-----", "")));
+                DerSequence pubKeyObj = (DerSequence)Asn1Object.FromByteArray(Convert.FromBase64String(merchantPublicKey.Replace(@"-----BEGIN PUBLIC KEY-----", "").Replace(@"-----END PUBLIC KEY-----", "")));
                 
                 //Get the inner ASN.1 container containing the Modulus and Exponent sequences                
-                DerSequence pubKeyObj = (DerSequence)publicKeyBitString;
                 // A SubjectPublicKeyInfo is a sequence of algorithm identifier then a bit string;
                 // index 1 holds the RSAPublicKey DER, which is parsed again below.
                 DerBitString pubKeyString = (DerBitString)pubKeyObj[1];
 
-                var pubKeyAsn = Asn1Object.FromByteArray(pubKeyString.GetBytes());
-
                 //Get the Modulus and Exponent                   
-                var pubKeyStruct = (DerSequence)pubKeyAsn;
+                var pubKeyStruct = (DerSequence)Asn1Object.FromByteArray(pubKeyString.GetBytes());
                 var mod = (DerInteger)pubKeyStruct[0];
                 var exp = (DerInteger)pubKeyStruct[1];
 
@@ -90,8 +87,7 @@ namespace PrineTro
 
             // PublicKeyFactory parses the full SubjectPublicKeyInfo, so no manual ASN.1 walk is
             // needed here.
-            AsymmetricKeyParameter asymmetricKeyParameter = PublicKeyFactory.CreateKey(publicKeyBytes);
-            RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)asymmetricKeyParameter;
+            RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)PublicKeyFactory.CreateKey(publicKeyBytes);
 
             // PSS with SHA-1 and a 20-byte salt, matching the SHA-1 digest length; these must
             // match the gateway's signing settings or every signature fails.

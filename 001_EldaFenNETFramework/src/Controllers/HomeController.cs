@@ -66,8 +66,7 @@ vCEBVlFRfecQuQ49uwIDAQAB
             byte[] signatureBytes = Convert.FromBase64String(signature);
             byte[] keyBytes = Convert.FromBase64String(removedHeaders);
 
-            AsymmetricKeyParameter publicKeyParam = PublicKeyFactory.CreateKey(keyBytes);
-            RsaKeyParameters rsaKey = (RsaKeyParameters)publicKeyParam;
+            RsaKeyParameters rsaKey = (RsaKeyParameters)PublicKeyFactory.CreateKey(keyBytes);
 
             // RSA-PSS with SHA-1 and a 20-byte salt. These must match how the gateway signs, or
             // every signature fails to verify.
@@ -86,8 +85,7 @@ vCEBVlFRfecQuQ49uwIDAQAB
             {
                 // Parses SubjectPublicKeyInfo by hand. Element 1 is the bit string that wraps the
                 // RSAPublicKey sequence.
-                Asn1Object BaseObject = Asn1Object.FromByteArray(Convert.FromBase64String(merchantPublicKey.Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----", "")));
-                DerSequence mainSequence = (DerSequence)BaseObject;
+                DerSequence mainSequence = (DerSequence)Asn1Object.FromByteArray(Convert.FromBase64String(merchantPublicKey.Replace("-----BEGIN PUBLIC KEY-----", "").Replace("-----END PUBLIC KEY-----", "")));
 
                 DerBitString bitString = (DerBitString)mainSequence[1];
                 DerSequence innerSequence = (DerSequence)Asn1Object.FromByteArray(bitString.GetBytes());
