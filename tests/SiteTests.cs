@@ -20,7 +20,7 @@ namespace Tests
         public Site()
         {
             string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-                "../../../../001_EldaFenNETFramework/start-site.sh"));
+                "../../../../start-site.sh"));
             int port = FreePort();
             ProcessStartInfo start = new ProcessStartInfo("bash", "\"" + script + "\"") { UseShellExecute = false };
             start.EnvironmentVariables["SITE_PORT"] = port.ToString();
