@@ -83,11 +83,12 @@ namespace PrineTro
             //convert to bytes to work with key
             byte[] pResp = Convert.FromBase64String(payment);
             byte[] pRespSig = Convert.FromBase64String(signature);
-            byte[] publicKeyBytes = Convert.FromBase64String(publicKeyValue);
+            byte[] publicKeyPEM = Convert.FromBase64String(publicKeyValue);
 
             // PublicKeyFactory parses the full SubjectPublicKeyInfo, so no manual ASN.1 walk is
             // needed here.
-            RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)PublicKeyFactory.CreateKey(publicKeyBytes);
+            AsymmetricKeyParameter asymmetricKeyParameter = PublicKeyFactory.CreateKey(publicKeyPEM);
+            RsaKeyParameters rsaKeyParameters = (RsaKeyParameters)asymmetricKeyParameter;
 
             // PSS with SHA-1 and a 20-byte salt, matching the SHA-1 digest length; these must
             // match the gateway's signing settings or every signature fails.

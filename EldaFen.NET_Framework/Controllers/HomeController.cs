@@ -66,12 +66,13 @@ vCEBVlFRfecQuQ49uwIDAQAB
             byte[] signatureBytes = Convert.FromBase64String(signature);
             byte[] keyBytes = Convert.FromBase64String(removedHeaders);
 
-            RsaKeyParameters rsaKey = (RsaKeyParameters)PublicKeyFactory.CreateKey(keyBytes);
+            AsymmetricKeyParameter publicKeyParam = PublicKeyFactory.CreateKey(keyBytes);
+            RsaKeyParameters rsaKey = (RsaKeyParameters)publicKeyParam;
 
             // RSA-PSS with SHA-1 and a 20-byte salt. These must match how the gateway signs, or
             // every signature fails to verify.
             PssSigner signer = new PssSigner(new RsaEngine(), new Sha1Digest(), 20);
-            signer.Init(false, rsaKey);
+            signer.Init(false, (ICipherParameters)rsaKey);
             // The signature covers the decoded payment bytes, not the Base64 text.
             signer.BlockUpdate(messageBytes, 0, messageBytes.Length);
 
